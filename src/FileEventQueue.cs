@@ -63,12 +63,16 @@ namespace LockyMonitor
             while (true)
             {
                 QueueItem dequeuedFileEvent = null;
+                bool hasFileEvent;
 
-                // Count and Dequeue run outside the lock that EnqueueFileEvent takes.
-                if (fileSystemEventQueue.Count > 0)
+                lock (locker)
                 {
-                    dequeuedFileEvent = fileSystemEventQueue.Dequeue();
-
+                    hasFileEvent = fileSystemEventQueue.Count > 0;
+                    if (hasFileEvent)
+                        dequeuedFileEvent = fileSystemEventQueue.Dequeue();
+                }
+                if (hasFileEvent)
+                {
                     if (dequeuedFileEvent == null)
                         return;
                     if (!String.IsNullOrEmpty(dequeuedFileEvent.FullPath.ToString()))
@@ -97,8 +101,7 @@ namespace LockyMonitor
                 {                    
                     // The null item lets the worker leave its loop, so Join can return and the
                     // handle can then be closed.
-                    fileSystemEventQueue.Enqueue(null);
-                    waitHandle.Set();
+                    EnqueueFileEvent(null);
                     worker.Join();
                     waitHandle.Close();
                     waitHandle.Dispose();

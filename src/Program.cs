@@ -80,6 +80,7 @@ namespace LockyMonitor
                 if (args.Length != 0)
                     CommandLineArgs();
 
+                doRunHidden = Properties.Settings.Default.DoRunHidden;
                 if (doRunHidden)
                 {
                     NativeMethods.ShowWindow(NativeMethods.GetConsoleWindow(), NativeMethods.SW_HIDE);
@@ -204,6 +205,7 @@ namespace LockyMonitor
                 case NativeMethods.CtrlTypes.CTRL_SHUTDOWN_EVENT:
                 case NativeMethods.CtrlTypes.CTRL_LOGOFF_EVENT:
                 case NativeMethods.CtrlTypes.CTRL_C_EVENT:
+                case NativeMethods.CtrlTypes.CTRL_BREAK_EVENT:
                     {
                         Logger.Log("program being closed!");
                         try
