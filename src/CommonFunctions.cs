@@ -88,6 +88,7 @@ namespace LockyMonitor
                 else
                     // remove auto run
                     rk.DeleteValue(appName, false);
+                rk.Close();
             }
             else
             {

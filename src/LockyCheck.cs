@@ -82,46 +82,53 @@ namespace LockyMonitor
                 fileSystemWatcher.EnableRaisingEvents = false;
             }
 
-            // reset/clear targetdir
-            DirectoryInfo targetDir = new DirectoryInfo(target);
-            CleanDirectory(targetDir);
+            try
+            {
+                // reset/clear targetdir
+                DirectoryInfo targetDir = new DirectoryInfo(target);
+                CleanDirectory(targetDir);
 
-            // create tempfolder in the path temp (not in the target folder, because when ready, the filesystemwatcher is activated again)
-            string tempFolder = Path.GetTempPath() + "\\" + GetRandomString();
-            Directory.CreateDirectory(tempFolder);
+                // create tempfolder in the path temp (not in the target folder, because when ready, the filesystemwatcher is activated again)
+                string tempFolder = Path.GetTempPath() + "\\" + GetRandomString();
+                Directory.CreateDirectory(tempFolder);
 
           
-            //Write zip to temp path
-            byte[] masterZipFile = Properties.Resources.source;
-            File.WriteAllBytes(tempFolder + "\\source.Zip", masterZipFile);
+                //Write zip to temp path
+                byte[] masterZipFile = Properties.Resources.source;
+                File.WriteAllBytes(tempFolder + "\\source.Zip", masterZipFile);
 
-            //extract files from zip
-            using (var zip = ZipFile.Open(tempFolder + "\\source.Zip", ZipArchiveMode.Read))
-            {
-                foreach (ZipArchiveEntry file in zip.Entries)
+                //extract files from zip
+                using (var zip = ZipFile.Open(tempFolder + "\\source.Zip", ZipArchiveMode.Read))
                 {
-                    Logger.Log("creating file : " + file.Name);
+                    foreach (ZipArchiveEntry file in zip.Entries)
+                    {
+                        Logger.Log("creating file : " + file.Name);
+                        try
+                        {
+                            file.ExtractToFile(target + "\\" + file.Name, overwrite: true);
+                        }
+                        catch (Exception e)
+                        {
+                            Logger.Log("LockyCheck - exeption extract files from embeded zip to path : " + file.Name + " : " + e.ToString());
+                        }
+                    }
+                }
+                Directory.Delete(tempFolder, true);
+            }
+            finally
+            {
+                if (wasListening)
+                {
+                    //turn back on the filesystemwatcher
                     try
                     {
-                        file.ExtractToFile(target + "\\" + file.Name, overwrite: true);
+                        fileSystemWatcher.EnableRaisingEvents = true;
+                        Logger.Log("LockyCheck - fileSystemWatcher re-enable: " + monitorTargetPath);
                     }
                     catch (Exception e)
                     {
-                        Logger.Log("LockyCheck - exeption extract files from embeded zip to path : " + file.Name + " : " + e.ToString());
+                        Logger.Log("LockyCheck - fileSystemWatcher.EnableRaisingEvents exception : " + e.ToString());
                     }
-                }
-            }
-            if (wasListening)
-            {
-                //turn back on the filesystemwatcher
-                try
-                {
-                    fileSystemWatcher.EnableRaisingEvents = true;
-                    Logger.Log("LockyCheck - fileSystemWatcher re-enable: " + monitorTargetPath);
-                }
-                catch (Exception e)
-                {
-                    Logger.Log("LockyCheck - fileSystemWatcher.EnableRaisingEvents exception : " + e.ToString());
                 }
             }
         }
@@ -233,9 +240,11 @@ namespace LockyMonitor
                 {
                     ServiceController sc = new ServiceController("LockyDisconnectService");
                     sc.ExecuteCommand(255);
-                    MessageBox.Show("Probably a crypto virus was found!\r\nDisabling physical network adapters now!\r\nSee lockyMonitor.loc for details",
+                    sc.Dispose();
+                    // shown on its own thread, so restore, shutdown and logoff don't wait for a click
+                    new System.Threading.Thread(() => MessageBox.Show("Probably a crypto virus was found!\r\nDisabling physical network adapters now!\r\nSee lockyMonitor.loc for details",
                         "LockyMonitor.exe", MessageBoxButtons.OK, MessageBoxIcon.Warning,
-                        MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
+                        MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly)).Start();
                 }
                 try
                 {

@@ -156,18 +156,21 @@ namespace LockyMonitor
 
         public static void FlushLog()
         {
-            if (writer != null)
+            lock (locker)
             {
-                try
+                if (writer != null)
                 {
-                    writer.Flush();
-                }
-                catch (Exception e)
-                {
-                    Console.WriteLine("error flush log : " + e.Message.ToString());
-                    EventLog.WriteEntry("LockyMonitor", "error flush log : " + "\r\n Exception : " + e.ToString());
-                    if (writer != null)
-                        writer = null;
+                    try
+                    {
+                        writer.Flush();
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("error flush log : " + e.Message.ToString());
+                        EventLog.WriteEntry("LockyMonitor", "error flush log : " + "\r\n Exception : " + e.ToString());
+                        if (writer != null)
+                            writer = null;
+                    }
                 }
             }
         }
@@ -175,10 +178,14 @@ namespace LockyMonitor
         public static void Close()
         {
             Log("closing logfile : " + logFile);
-            if (writer != null)
+            lock (locker)
             {
-                FlushLog();
-                writer = null;
+                if (writer != null)
+                {
+                    FlushLog();
+                    writer.Dispose();
+                    writer = null;
+                }
             }
         }
     }

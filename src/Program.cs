@@ -127,6 +127,9 @@ namespace LockyMonitor
         static void OnStop()
         {
             Logger.Log("LockyMonitor is stopping.");
+            // log-off and shutdown can call this twice, from SessionEnding and from the console handler
+            if (monitorTargetPathes == null)
+                return;
             commonFunction.DeleteNetShares();
             commonFunction.DeleteSubstDrives();
             for (int i = 0; i < monitorTargetPathes.Count; i++)

@@ -22,7 +22,7 @@ namespace LockyMonitor
             {
                 Logger.Log("canceled send mail to : " + tokenOrEmail.ToString());
             }
-            if (e.Error != null)
+            else if (e.Error != null)
             {
                 Logger.Log("error " + e.Error.ToString() + " occurred on sent mail to : " + tokenOrEmail.ToString());
             }
@@ -31,6 +31,7 @@ namespace LockyMonitor
                 Logger.Log("mail message was sent to : " + tokenOrEmail.ToString());
             }
             IsMailSend = true;
+            ((SmtpClient)sender).Dispose();
         }
 
 
@@ -87,12 +88,13 @@ namespace LockyMonitor
                         mail.SubjectEncoding = UTF8Encoding.UTF8;
 
                         SmtpClient client = new SmtpClient(server, port);
-                        // Enable SSL encryption by gmail no longer supported
+                        // No SSL for servers without credentials
                         client.EnableSsl = false;
 
-                        // Setup Client with creentials if password != empty
+                        // Setup Client with creentials if password != empty, sent only after STARTTLS
                         if (!String.IsNullOrEmpty(password))
                         {
+                            client.EnableSsl = true;
                             client.UseDefaultCredentials = false;
                             client.Credentials = new NetworkCredential(userName, password);
                         }

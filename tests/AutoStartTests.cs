@@ -5,20 +5,20 @@ namespace LockyMonitor.Tests
 {
     public class AutoStartTests
     {
+        const string RunKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run";
+
         [Fact]
         public void InstallAddsAndUninstallRemovesTheRunValue()
         {
             // Windows always has the Run key; Mono's registry may not.
-            using (var run = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run"))
-            {
-                var functions = new CommonFunctions();
+            Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run").Close();
+            var functions = new CommonFunctions();
 
-                functions.SetToWindowsAutoStart(true);
-                Assert.EndsWith("LockyMonitor.exe -q", (string)run.GetValue("LockyMonitor.exe"));
+            functions.SetToWindowsAutoStart(true);
+            Assert.EndsWith("LockyMonitor.exe -q", (string)Registry.GetValue(RunKey, "LockyMonitor.exe", null));
 
-                functions.SetToWindowsAutoStart(false);
-                Assert.Null(run.GetValue("LockyMonitor.exe"));
-            }
+            functions.SetToWindowsAutoStart(false);
+            Assert.Null(Registry.GetValue(RunKey, "LockyMonitor.exe", null));
         }
     }
 }

@@ -62,12 +62,11 @@ namespace LockyMonitor.Tests
             Assert.True(WaitUntil(() => File.Exists(decoy) && IsAsShipped(monitorPath)));
         }
 
-        [Fact]
-        public void ChangedDecoySendsOneAlertMail()
+        // Starts a minimal SMTP server on a free local port and points the mail settings at it.
+        static TcpListener StartMailServer(ConcurrentQueue<string> mails)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            var mails = new ConcurrentQueue<string>();
             Task.Run(() => ReceiveMails(listener, mails));
             var settings = Properties.Settings.Default;
             settings["DoSendMail"] = true;
@@ -75,6 +74,38 @@ namespace LockyMonitor.Tests
             settings["MailOutgoingPort"] = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
             settings["MailFrom"] = "monitor@example.org";
             settings["MailTo"] = "admin@example.org";
+            return listener;
+        }
+
+        [Fact]
+        public void MailPasswordIsSentOnlyAfterStartTls()
+        {
+            var mails = new ConcurrentQueue<string>();
+            var listener = StartMailServer(mails);
+            Properties.Settings.Default["MailUsername"] = "monitor";
+            Properties.Settings.Default["MailPassword"] = "secret";
+            try
+            {
+                locky.RunLocky(monitorPath);
+                File.WriteAllText(Directory.GetFiles(monitorPath).First(), "encrypted");
+
+                Assert.True(WaitUntil(() => mails.Count > 0 && IsAsShipped(monitorPath)));
+                var session = Assert.Single(mails);
+                Assert.Contains("STARTTLS", session);
+                Assert.DoesNotContain("AUTH", session);
+            }
+            finally
+            {
+                Properties.Settings.Default.Reload();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void ChangedDecoySendsOneAlertMail()
+        {
+            var mails = new ConcurrentQueue<string>();
+            var listener = StartMailServer(mails);
             try
             {
                 locky.RunLocky(monitorPath);
@@ -91,12 +122,13 @@ namespace LockyMonitor.Tests
             }
             finally
             {
-                settings["DoSendMail"] = false;
+                Properties.Settings.Default.Reload();
                 listener.Stop();
             }
         }
 
-        // A minimal SMTP server: queues what each connection sends after DATA, until the listener stops.
+        // Queues each connection's commands and mail data until the listener stops; it offers
+        // STARTTLS and AUTH but closes the connection when STARTTLS is asked for.
         static void ReceiveMails(TcpListener listener, ConcurrentQueue<string> mails)
         {
             while (true)
@@ -121,7 +153,18 @@ namespace LockyMonitor.Tests
                 while ((line = reader.ReadLine()) != null)
                 {
                     var command = line.ToUpperInvariant();
-                    if (command.StartsWith("DATA"))
+                    if (!command.StartsWith("QUIT"))
+                        data.Append(line).Append("\r\n");
+                    if (command.StartsWith("EHLO"))
+                        writer.WriteLine("250-localhost\r\n250-STARTTLS\r\n250 AUTH PLAIN");
+                    else if (command.StartsWith("STARTTLS"))
+                    {
+                        writer.WriteLine("220 ready");
+                        break;
+                    }
+                    else if (command.StartsWith("AUTH"))
+                        writer.WriteLine("235 ok");
+                    else if (command.StartsWith("DATA"))
                     {
                         writer.WriteLine("354 end with .");
                         while ((line = reader.ReadLine()) != null && line != ".")
