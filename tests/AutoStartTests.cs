@@ -10,8 +10,9 @@ namespace LockyMonitor.Tests
         [Fact]
         public void InstallAddsAndUninstallRemovesTheRunValue()
         {
-            // Windows always has the Run key; Mono's registry may not.
-            Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run").Close();
+            // Windows always has the Run key; Mono's registry may not. A value an earlier run left is removed.
+            using (var run = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run"))
+                run.DeleteValue("LockyMonitor.exe", false);
             var functions = new CommonFunctions();
 
             functions.SetToWindowsAutoStart(true);
