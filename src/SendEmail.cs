@@ -88,13 +88,12 @@ namespace LockyMonitor
                         mail.SubjectEncoding = UTF8Encoding.UTF8;
 
                         SmtpClient client = new SmtpClient(server, port);
-                        // No SSL for servers without credentials
-                        client.EnableSsl = false;
+                        // SSL only when credentials are sent, so they never cross the network in clear
+                        client.EnableSsl = !String.IsNullOrEmpty(password);
 
-                        // Setup Client with creentials if password != empty, sent only after STARTTLS
+                        // Setup Client with creentials if password != empty
                         if (!String.IsNullOrEmpty(password))
                         {
-                            client.EnableSsl = true;
                             client.UseDefaultCredentials = false;
                             client.Credentials = new NetworkCredential(userName, password);
                         }
