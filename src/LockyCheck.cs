@@ -43,7 +43,6 @@ namespace LockyMonitor
         }
 
 
-#pragma warning disable CS0612 // Type or member is obsolete
         private void CleanDirectory(DirectoryInfo di)
         {
             if (di == null)

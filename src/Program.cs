@@ -19,8 +19,6 @@ namespace LockyMonitor
         static bool doRunHidden = false;
         static CommonFunctions commonFunction = new CommonFunctions();
         static NativeMethods.HandlerRoutine hand = new NativeMethods.HandlerRoutine(ConsoleCtrlHandler);
-#pragma warning disable CS0612 // Type or member is obsolete
-#pragma warning restore CS0612 // Type or member is obsolete
 
         internal static class NativeMethods
         {
@@ -189,10 +187,10 @@ namespace LockyMonitor
             // if the program is run with commandLine argument -i, then de shell will close after the initialisation and after the setup in windows, so exit when done
             if (isInstall)
                 ConsoleCtrlHandler(NativeMethods.CtrlTypes.CTRL_CLOSE_EVENT);
-            // Windows will only send the above CTRL_CLOSE_EVENT if your application has been set to h             ide=false
+            // Windows will only send the above CTRL_CLOSE_EVENT if your application has been set to hide=false
 
             while (!isClosing) System.Threading.Thread.Sleep(1000);
-            // Windows will display a warning message to the user that your app is ignoring the above closi             ng event, if your application doesn’t exit within 5 seconds.
+            // Windows will display a warning message to the user that your app is ignoring the above closing event, if your application doesn’t exit within 5 seconds.
             if (Debugger.IsAttached)
             {
                 Console.WriteLine("press a key to quit!");
