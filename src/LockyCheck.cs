@@ -70,7 +70,7 @@ namespace LockyMonitor
             }
         }
 
-        private void ExtractFilesFromEmbeddedZip(string target, FileSystemWatcher fileSystemWatcherfsw)
+        private void ExtractFilesFromEmbeddedZip(string target)
         {
             bool wasListening = fileSystemWatcher.EnableRaisingEvents;
 
@@ -152,25 +152,24 @@ namespace LockyMonitor
         #region functions
         public void RecreateMonitorPath()
         {
-            string monitorPath = monitorTargetPath;
-            if (Directory.Exists(monitorPath))
+            if (Directory.Exists(monitorTargetPath))
             {
-                if (this.dirhash.HasTargetFilesChanged(monitorPath))
+                if (this.dirhash.HasTargetFilesChanged(monitorTargetPath))
                 {
-                    ExtractFilesFromEmbeddedZip(monitorPath, fileSystemWatcher);
+                    ExtractFilesFromEmbeddedZip(monitorTargetPath);
                 }
             }
             else
             {
                 try
                 {
-                    Directory.CreateDirectory(monitorPath);
+                    Directory.CreateDirectory(monitorTargetPath);
                     //restore the test locky files
-                    ExtractFilesFromEmbeddedZip(monitorPath, fileSystemWatcher);
+                    ExtractFilesFromEmbeddedZip(monitorTargetPath);
                 }
                 catch (Exception e)
                 {
-                    Logger.Log("LockyCheck - create monitor directory : " + monitorPath + " faild. \r\n" + e.ToString());
+                    Logger.Log("LockyCheck - create monitor directory : " + monitorTargetPath + " faild. \r\n" + e.ToString());
                 }
             }
         }
@@ -230,7 +229,6 @@ namespace LockyMonitor
                 // stop service if choosen
                 if (doStopLanmanServerService)
                 {
-                    DisconnectNetwork dic = new DisconnectNetwork();
                     DisconnectNetwork.StopService("LanmanServer", stopLanmanServerTimeoutSeconds);
                 }
 
@@ -264,7 +262,6 @@ namespace LockyMonitor
                 if (doLogOffUser)
                 {
                     //delete net shares and substed drives (windows thinks there are things going on, so windows denies logging off)
-                    DisconnectNetwork dic = new DisconnectNetwork();
                     DisconnectNetwork.LogOffUser();
                 }
             }
