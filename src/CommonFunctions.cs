@@ -128,7 +128,7 @@ namespace LockyMonitor
                 everyoneSecurityDescriptor["ControlFlags"] = 4; //SE_DACL_PRESENT 
                 everyoneSecurityDescriptor["DACL"] = new object[] { everyoneAce };
 
-                string MachineName = Environment.MachineName.ToString();
+                string MachineName = Environment.MachineName;
                 var managementClass = new ManagementClass("win32_share");
                 var managementBaseObject = managementClass.GetMethodParameters("Create");
                 managementBaseObject["Description"] = "";

@@ -52,7 +52,7 @@ namespace LockyMonitor
             }
             catch (Exception ex)
             {
-                LockyMonitor.Logger.Log("Error GetMd5ForFolder path : " + path + " " + ex.ToString());
+                Logger.Log("Error GetMd5ForFolder path : " + path + " " + ex.ToString());
                 return "";
             }
         }

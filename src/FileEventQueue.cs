@@ -75,7 +75,7 @@ namespace LockyMonitor
                 {
                     if (dequeuedFileEvent == null)
                         return;
-                    if (!String.IsNullOrEmpty(dequeuedFileEvent.FullPath.ToString()))
+                    if (!String.IsNullOrEmpty(dequeuedFileEvent.FullPath))
                         lockyCheck.CheckForLocky(dequeuedFileEvent);
 
                     continue;

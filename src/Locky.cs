@@ -61,7 +61,7 @@ namespace LockyMonitor
         public void RunLocky(string monitorTargetPath)
         {
             // put \host to monitor target path    
-            var MachineName = Environment.MachineName.ToString();
+            var MachineName = Environment.MachineName;
             // The machine name adds a per-host subfolder, so several machines can share one
             // monitor root.
             if (doAddHostToMonitorPath & !String.IsNullOrEmpty(MachineName))

@@ -176,7 +176,7 @@ namespace LockyMonitor
 
         public void CheckForLocky(FileEventQueue.QueueItem fswRenEventArg)
         {
-            Logger.Log("LockyCheck - " + fswRenEventArg.ChangeType.ToString() + " Path : " + fswRenEventArg.FullPath.ToString() + " oldPath : " + fswRenEventArg.OldFullPath.ToString());
+            Logger.Log("LockyCheck - " + fswRenEventArg.ChangeType.ToString() + " Path : " + fswRenEventArg.FullPath + " oldPath : " + fswRenEventArg.OldFullPath);
 
             // Retrieves the file's access control list and then gets the owner component of the ACL;
             // i.e. the name of the user or group that is the owner of the item.
@@ -202,7 +202,7 @@ namespace LockyMonitor
                 if (doSendMail)
                 {
                     string emailMessage = "Probably a crypto virus has been detected!\r\n" +
-                                          fswRenEventArg.ChangeType.ToString() + "\r\npath : " + fswRenEventArg.FullPath.ToString() + "\r\noldpath : " + fswRenEventArg.OldFullPath.ToString() +
+                                          fswRenEventArg.ChangeType.ToString() + "\r\npath : " + fswRenEventArg.FullPath + "\r\noldpath : " + fswRenEventArg.OldFullPath +
                                           "\r\nOwner : " + owner +
                                           "\r\nSee logfile lockyMonitor.loc for detail\r\n" +
                                           (doDisconnectNetwork ? "LockyDissconnectService dissabeling network adapters now!\r\n" : "") +

@@ -99,7 +99,7 @@ namespace LockyMonitor
                         logFile = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\" + logFile;
                     }
                 }
-                EventLog.WriteEntry("LockyMonitor logfile", logFile.ToString(), EventLogEntryType.Information);
+                EventLog.WriteEntry("LockyMonitor logfile", logFile, EventLogEntryType.Information);
 
                 if (!File.Exists(logFile))
                 {
@@ -149,8 +149,8 @@ namespace LockyMonitor
             }
             catch (Exception e)
             {
-                Console.WriteLine("error write to log : " + e.Message.ToString());
-                EventLog.WriteEntry("LockyMonitor", "error write to log : " + "\r\n Exception : " + e.Message.ToString());
+                Console.WriteLine("error write to log : " + e.Message);
+                EventLog.WriteEntry("LockyMonitor", "error write to log : " + "\r\n Exception : " + e.Message);
             }
         }
 
@@ -166,7 +166,7 @@ namespace LockyMonitor
                     }
                     catch (Exception e)
                     {
-                        Console.WriteLine("error flush log : " + e.Message.ToString());
+                        Console.WriteLine("error flush log : " + e.Message);
                         EventLog.WriteEntry("LockyMonitor", "error flush log : " + "\r\n Exception : " + e.ToString());
                         if (writer != null)
                             writer = null;

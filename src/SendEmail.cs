@@ -20,15 +20,15 @@ namespace LockyMonitor
 
             if (e.Cancelled)
             {
-                Logger.Log("canceled send mail to : " + tokenOrEmail.ToString());
+                Logger.Log("canceled send mail to : " + tokenOrEmail);
             }
             else if (e.Error != null)
             {
-                Logger.Log("error " + e.Error.ToString() + " occurred on sent mail to : " + tokenOrEmail.ToString());
+                Logger.Log("error " + e.Error.ToString() + " occurred on sent mail to : " + tokenOrEmail);
             }
             else
             {
-                Logger.Log("mail message was sent to : " + tokenOrEmail.ToString());
+                Logger.Log("mail message was sent to : " + tokenOrEmail);
             }
             IsMailSend = true;
             ((SmtpClient)sender).Dispose();
@@ -80,7 +80,7 @@ namespace LockyMonitor
 
                     try
                     {
-                        string emailmessage = "Host : " + Environment.MachineName.ToString() + " " + String.Format("{0:yyyy-MM-dd HH:mm:ss}", DateTime.Now) + System.Environment.NewLine + message;
+                        string emailmessage = "Host : " + Environment.MachineName + " " + String.Format("{0:yyyy-MM-dd HH:mm:ss}", DateTime.Now) + System.Environment.NewLine + message;
 
                         MailMessage mail = new MailMessage(from, to, subject, emailmessage);
 
