@@ -128,7 +128,7 @@ namespace LockyMonitor
                 everyoneSecurityDescriptor["ControlFlags"] = 4; //SE_DACL_PRESENT 
                 everyoneSecurityDescriptor["DACL"] = new object[] { everyoneAce };
 
-                string MachineName = Environment.MachineName;
+                string machineName = Environment.MachineName;
                 var managementClass = new ManagementClass("win32_share");
                 var managementBaseObject = managementClass.GetMethodParameters("Create");
                 managementBaseObject["Description"] = "";
@@ -141,9 +141,9 @@ namespace LockyMonitor
 
                 // A reachable UNC path is taken as proof the share exists, so creation is skipped
                 // and no elevation is needed.
-                if (System.IO.Directory.Exists("\\\\" + MachineName + "\\" + shareName))
+                if (System.IO.Directory.Exists("\\\\" + machineName + "\\" + shareName))
                 {
-                    NetUse(shareDrive, "\\\\" + MachineName + "\\" + shareName);
+                    NetUse(shareDrive, "\\\\" + machineName + "\\" + shareName);
                 }
                 else                
                 {
@@ -167,12 +167,12 @@ namespace LockyMonitor
                         }
 
                         Logger.Log("LockyMonitor - MakeLocalShare create share : " + shareName + " on path : " + filePath);
-                        var OutParams = managementClass.InvokeMethod("Create", managementBaseObject, null);
+                        var outParams = managementClass.InvokeMethod("Create", managementBaseObject, null);
                         // Win32_Share.Create reports failure through returnValue rather than an
                         // exception; any value other than 0 is thrown and then logged by the catch
                         // below.
-                        if ((uint)(OutParams.Properties["returnValue"].Value) != 0)
-                            throw new Exception("LockyMonitor - MakeLocalShare create share returned error : " + OutParams["returnValue"]);
+                        if ((uint)(outParams.Properties["returnValue"].Value) != 0)
+                            throw new Exception("LockyMonitor - MakeLocalShare create share returned error : " + outParams["returnValue"]);
                     }
                     else
                     {

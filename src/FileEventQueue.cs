@@ -44,13 +44,13 @@ namespace LockyMonitor
             };
         }
 
-        public QueueItem ToQueueRenamedEventArg(System.IO.RenamedEventArgs fswRenamendEventArg)
+        public QueueItem ToQueueRenamedEventArg(System.IO.RenamedEventArgs fswRenamedEventArg)
         {
             return new QueueItem()
             {
-                ChangeType = fswRenamendEventArg.ChangeType,
-                FullPath = fswRenamendEventArg.FullPath,
-                OldFullPath = fswRenamendEventArg.OldFullPath,
+                ChangeType = fswRenamedEventArg.ChangeType,
+                FullPath = fswRenamedEventArg.FullPath,
+                OldFullPath = fswRenamedEventArg.OldFullPath,
             };
         }
 
@@ -84,11 +84,11 @@ namespace LockyMonitor
             }
         }
 
-        public void EnqueueFileEvent(QueueItem fswRenamedEventArg)
+        public void EnqueueFileEvent(QueueItem fileEvent)
         {
             lock (locker)
             {
-                fileSystemEventQueue.Enqueue(fswRenamedEventArg);
+                fileSystemEventQueue.Enqueue(fileEvent);
             }
             waitHandle.Set();
         }

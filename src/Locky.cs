@@ -61,11 +61,11 @@ namespace LockyMonitor
         public void RunLocky(string monitorTargetPath)
         {
             // put \host to monitor target path    
-            var MachineName = Environment.MachineName;
+            var machineName = Environment.MachineName;
             // The machine name adds a per-host subfolder, so several machines can share one
             // monitor root.
-            if (doAddHostToMonitorPath & !String.IsNullOrEmpty(MachineName))
-                monitorTargetPath = monitorTargetPath + "\\" + MachineName;
+            if (doAddHostToMonitorPath & !String.IsNullOrEmpty(machineName))
+                monitorTargetPath = monitorTargetPath + "\\" + machineName;
 
             cancellationTokenSource = new CancellationTokenSource();
             resetEvent = new ManualResetEvent(false);

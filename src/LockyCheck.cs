@@ -174,18 +174,18 @@ namespace LockyMonitor
             }
         }
 
-        public void CheckForLocky(FileEventQueue.QueueItem fswRenEventArg)
+        public void CheckForLocky(FileEventQueue.QueueItem fileEvent)
         {
-            Logger.Log("LockyCheck - " + fswRenEventArg.ChangeType.ToString() + " Path : " + fswRenEventArg.FullPath + " oldPath : " + fswRenEventArg.OldFullPath);
+            Logger.Log("LockyCheck - " + fileEvent.ChangeType.ToString() + " Path : " + fileEvent.FullPath + " oldPath : " + fileEvent.OldFullPath);
 
             // Retrieves the file's access control list and then gets the owner component of the ACL;
             // i.e. the name of the user or group that is the owner of the item.
             string owner = "";
             try
             {
-                if (File.Exists(fswRenEventArg.FullPath))
+                if (File.Exists(fileEvent.FullPath))
                 {
-                    owner = File.GetAccessControl(fswRenEventArg.FullPath).GetOwner(typeof(NTAccount)).ToString();
+                    owner = File.GetAccessControl(fileEvent.FullPath).GetOwner(typeof(NTAccount)).ToString();
                     Logger.Log("LockyCheck - owner : " + owner);
                 }
             }
@@ -202,7 +202,7 @@ namespace LockyMonitor
                 if (doSendMail)
                 {
                     string emailMessage = "Probably a crypto virus has been detected!\r\n" +
-                                          fswRenEventArg.ChangeType.ToString() + "\r\npath : " + fswRenEventArg.FullPath + "\r\noldpath : " + fswRenEventArg.OldFullPath +
+                                          fileEvent.ChangeType.ToString() + "\r\npath : " + fileEvent.FullPath + "\r\noldpath : " + fileEvent.OldFullPath +
                                           "\r\nOwner : " + owner +
                                           "\r\nSee logfile lockyMonitor.loc for detail\r\n" +
                                           (doDisconnectNetwork ? "LockyDissconnectService dissabeling network adapters now!\r\n" : "") +

@@ -16,7 +16,7 @@ namespace LockyMonitor
 
         static Logger()
         {
-            Intitalize();
+            Initialize();
         }
 
         private static void WriteToLog(string logMessage, string logFilePath)
@@ -51,7 +51,7 @@ namespace LockyMonitor
             }
         }
 
-        private static void Intitalize()
+        private static void Initialize()
         {
             DoLogToFile = Properties.Settings.Default.DoLogToFile;
             MaxLogfileSizeToTrimMB = Properties.Settings.Default.MaxLogfileSizeToTrimMB;

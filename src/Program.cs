@@ -18,7 +18,7 @@ namespace LockyMonitor
         static bool isInstall = false;
         static bool doRunHidden = false;
         static CommonFunctions commonFunction = new CommonFunctions();
-        static NativeMethods.HandlerRoutine hand = new NativeMethods.HandlerRoutine(ConsoleCtrlHandler);
+        static NativeMethods.HandlerRoutine ctrlHandler = new NativeMethods.HandlerRoutine(ConsoleCtrlHandler);
 
         internal static class NativeMethods
         {
@@ -178,7 +178,7 @@ namespace LockyMonitor
         static void RunConsole()
         {
             commonFunction.ShowHelp();
-            NativeMethods.SetConsoleCtrlHandler(hand, true);
+            NativeMethods.SetConsoleCtrlHandler(ctrlHandler, true);
 
             Console.WriteLine("starting ");
 

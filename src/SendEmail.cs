@@ -52,7 +52,7 @@ namespace LockyMonitor
         public void SendMail(string subject, string message)
         {
             isMailSend = false;
-            Thread oThread = new Thread(new ThreadStart(() =>
+            Thread sendThread = new Thread(new ThreadStart(() =>
             {
                 if (Properties.Settings.Default.DoSendMail)
                 {
@@ -113,7 +113,7 @@ namespace LockyMonitor
                     Logger.Log("sending email started");
                 }
             }));
-            oThread.Start();
+            sendThread.Start();
         }
     }
 }
